@@ -5,7 +5,6 @@ using System.Web;
 using Top.Service.Common.Header;
 using System.Configuration;
 using System.ServiceModel.Configuration;
-using SelraNia.Server.Data.Dashboard.BusinessLogic;
 using Top.Service.Common.Entities;
 
 
@@ -72,7 +71,7 @@ namespace Top.Service.Common
                 strLicCode = cookie != null ? cookie.Value : "";
             }
             request.Headers.Add("Cookie", "L=" + strLicCode);
-            request.Headers.Add("X_FORWARDED_FOR",PrincipalInfo.GetVisitorIPAddress(false));
+            request.Headers.Add("X_FORWARDED_FOR",ServiceUserInfo.GetVisitorIPAddress(false));
 
             //Set the Method property of the request to POST.
             request.Method = "POST";
