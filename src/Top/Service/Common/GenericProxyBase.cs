@@ -61,6 +61,7 @@ namespace Top.Service.Common
             m_serviceDllPath = serviceDllPath;
             m_serviceClassName = serviceClassName;
             m_isExternalAssembly = isExternalAssembly;
+            m_useWCF = false;
 
             Initialize();
         }
