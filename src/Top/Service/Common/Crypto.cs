@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -20,9 +19,10 @@ namespace Top.Service.Common
             {
                 byte[] plain = Encoding.UTF8.GetBytes(plainText);
                 byte[] cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
-                byte[] result = new byte[aes.IV.Length + cipher.Length];
-                aes.IV.CopyTo(result, 0);
-                cipher.CopyTo(result, aes.IV.Length);
+                byte[] iv = aes.IV;
+                byte[] result = new byte[iv.Length + cipher.Length];
+                iv.CopyTo(result, 0);
+                cipher.CopyTo(result, iv.Length);
                 return Convert.ToBase64String(result);
             }
         }
