@@ -2,7 +2,10 @@ using System;
 using System.CodeDom.Compiler;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.ServiceModel.Description;
 using Microsoft.CSharp;
+using Top.Service.Common.Header;
 using Xunit;
 
 namespace Top.Service.Common.Tests
@@ -17,6 +20,15 @@ namespace Top.Service.Common.Tests
                 Assert.IsType<EchoService>(proxy.Service);
                 Assert.Equal("echo:hi", proxy.Service.Echo("hi"));
             }
+        }
+
+        [Fact]
+        public void ProxiesShareOneServerCertificateCheck()
+        {
+            new GenericProxyBase<IEndpointBehavior>("", typeof(CustomBehavior).FullName, false);
+            new GenericProxyBase<IEndpointBehavior>("", typeof(CustomBehavior).FullName, false);
+            Assert.Single(ServicePointManager.ServerCertificateValidationCallback.GetInvocationList(),
+                check => check.Method.DeclaringType.FullName.Contains(typeof(IEndpointBehavior).FullName));
         }
 
         [Fact]

@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Remoting;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
 using Xunit;
 
@@ -36,6 +39,21 @@ namespace Top.Service.Common.Tests
             var proxy = new GenericProxyBase<IEchoService>("", "", null, null, null);
             Assert.Equal("echo:hi", proxy.Service.Echo("hi"));
             Assert.Equal(CommunicationState.Opened, proxy.State);
+            proxy.Dispose();
+            Assert.Equal(CommunicationState.Closed, proxy.State);
+        }
+
+        [Fact]
+        public void DisposeReleasesAFaultedChannel()
+        {
+            var proxy = new GenericProxyBase<IEchoService>("", "", null, null, null);
+            Assert.Equal("echo:hi", proxy.Service.Echo("hi"));
+            // Mono's HTTP channel does not fault on a failed call, so the channel behind the service's proxy is faulted directly
+            object realProxy = RemotingServices.GetRealProxy(proxy.Service);
+            object channel = realProxy.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                .Select(field => field.GetValue(realProxy)).OfType<CommunicationObject>().Single();
+            typeof(CommunicationObject).GetMethod("Fault", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(channel, null);
+            Assert.Equal(CommunicationState.Faulted, proxy.State);
             proxy.Dispose();
             Assert.Equal(CommunicationState.Closed, proxy.State);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
@@ -25,7 +26,7 @@ namespace Top.Service.Common
 
         //static instances holders
         private static Dictionary<string, Assembly> m_serviceAssembliesDic = new Dictionary<string, Assembly>();
-        private static Dictionary<string, Type> m_serviceTypesDic = new Dictionary<string, Type>();
+        private static ConcurrentDictionary<string, Type> m_serviceTypesDic = new ConcurrentDictionary<string, Type>();
         #endregion
 
         #region Constructors
@@ -76,11 +77,15 @@ namespace Top.Service.Common
             {
                 try
                 {
-                    // Skip closing when the channel is faulted.
+                    // Abort instead of closing when the channel is faulted.
                     if (m_WCFClient.State != CommunicationState.Faulted)
                     {
                         //close it gracefully
                         m_WCFClient.Close();
+                    }
+                    else
+                    {
+                        m_WCFClient.Abort();
                     }
                     return;
                 }
@@ -98,12 +103,9 @@ namespace Top.Service.Common
         /// </summary>
         protected virtual void Initialize()
         {
-            // accept only valid server certificates
-            ServicePointManager.ServerCertificateValidationCallback +=
-                delegate(object se, X509Certificate cert, X509Chain chain, SslPolicyErrors sslerror)
-                    {
-                        return sslerror == SslPolicyErrors.None;
-                    };
+            // accept only valid server certificates, with one callback however many proxies are made
+            ServicePointManager.ServerCertificateValidationCallback -= AcceptValidCertificate;
+            ServicePointManager.ServerCertificateValidationCallback += AcceptValidCertificate;
 
             if (m_useWCF)
             {
@@ -118,6 +120,11 @@ namespace Top.Service.Common
             {
                 m_serviceInstance = CreateInstance(m_isExternalAssembly);
             }
+        }
+
+        private static bool AcceptValidCertificate(object se, X509Certificate cert, X509Chain chain, SslPolicyErrors sslerror)
+        {
+            return sslerror == SslPolicyErrors.None;
         }
 
         /// <summary>
@@ -233,6 +240,10 @@ namespace Top.Service.Common
                     if (m_WCFClient.State != CommunicationState.Faulted)
                     {
                         m_WCFClient.Close();
+                    }
+                    else
+                    {
+                        m_WCFClient.Abort();
                     }
                 }
             }

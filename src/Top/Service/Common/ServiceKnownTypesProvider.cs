@@ -228,7 +228,7 @@ namespace Top.Service.Common
 
                 foreach (ParameterInfo paramInfo in paramInfos)
                 {
-                    if (paramInfo.ParameterType.IsInterface || type.IsClass)
+                    if (paramInfo.ParameterType.IsInterface || paramInfo.ParameterType.IsClass)
                     {
                         //msg of here: we will extract child interfaces from 
                         //retur types if it is interface or for all 

@@ -91,33 +91,31 @@ namespace Top.Service.Common
             //Set the ContentLength property of the WebRequest.
             request.ContentLength = byteArray.Length;
 
-            //Get the request stream.
-            System.IO.Stream dataStream = request.GetRequestStream();
+            //Get the request stream, closed even when writing fails.
+            using (System.IO.Stream dataStream = request.GetRequestStream())
+            {
+                //Write the data to the request stream.
+                dataStream.Write(byteArray, 0, byteArray.Length);
+            }
 
-            //Write the data to the request stream.
-            dataStream.Write(byteArray, 0, byteArray.Length);
+            //Get the response, closed with its stream even when reading fails.
+            using (WebResponse response = request.GetResponse())
+            {
+                Console.WriteLine(((HttpWebResponse)response).StatusDescription);
 
-            //Close the Stream object.
-            dataStream.Close();
+                //Get the stream containing content returned by the server.
+                System.IO.Stream dStream = response.GetResponseStream();
 
-            //Get the response.
-            WebResponse response = request.GetResponse();
+                //Open the stream using a StreamReader for easy access.
+                System.IO.StreamReader reader = new System.IO.StreamReader(dStream);
 
-            Console.WriteLine(((HttpWebResponse)response).StatusDescription);
+                //Read the content.
+                strResult = reader.ReadToEnd();
 
-            //Get the stream containing content returned by the server.
-            System.IO.Stream dStream = response.GetResponseStream();
-
-            //Open the stream using a StreamReader for easy access.
-            System.IO.StreamReader reader = new System.IO.StreamReader(dStream);
-
-            //Read the content.
-            strResult = reader.ReadToEnd();
-
-            //Cleanup the streams and the response.
-            reader.Close();
-            dStream.Close();
-            response.Close();
+                //Cleanup the streams.
+                reader.Close();
+                dStream.Close();
+            }
 
             return strResult;
         }

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.ServiceModel;
 using System.Web;
 using Newtonsoft.Json;
@@ -13,20 +13,21 @@ namespace Top.Service.Common.Header
     {
         public const string CookieName = "L";
         public const string WcfCookieName = "WcfL";
-        static Dictionary<string, string> CookieDic = new Dictionary<string, string>();
+        const int CookieDicCapacity = 10000;
+        static ConcurrentDictionary<string, string> CookieDic = new ConcurrentDictionary<string, string>();
         public static string GetUserInfoFromCookie()
         {
             HttpCookie l = HttpContext.Current.Request.Cookies[CookieName];
             string userinfo = "";
             if (l != null)
             {
-                if (CookieDic.ContainsKey(l.Value))
-                {
-                    userinfo = CookieDic[l.Value];
-                }
-                else
+                if (!CookieDic.TryGetValue(l.Value, out userinfo))
                 {
                     userinfo = Crypto.DecryptStringAES(l.Value, GetUserCode());
+                    if (CookieDic.Count >= CookieDicCapacity)
+                    {
+                        CookieDic.Clear();
+                    }
                     CookieDic[l.Value] = userinfo;
                 }
             }
@@ -61,13 +62,13 @@ namespace Top.Service.Common.Header
             if (l != null)
             {
                 string userinfo = "";
-                if (CookieDic.ContainsKey(l.Value))
-                {
-                    userinfo = CookieDic[l.Value];
-                }
-                else
+                if (!CookieDic.TryGetValue(l.Value, out userinfo))
                 {
                     userinfo = Crypto.DecryptStringAES(l.Value, GetCode());
+                    if (CookieDic.Count >= CookieDicCapacity)
+                    {
+                        CookieDic.Clear();
+                    }
                     CookieDic[l.Value] = userinfo;
                 }
 
