@@ -67,10 +67,10 @@ namespace Top.Service.Common
             }
             else
             {
-                HttpCookie cookie = HttpContext.Current.Request.Cookies["L"];
+                HttpCookie cookie = HttpContext.Current.Request.Cookies[ServiceUserInfo.CookieName];
                 strLicCode = cookie != null ? cookie.Value : "";
             }
-            request.Headers.Add("Cookie", "L=" + strLicCode);
+            request.Headers.Add("Cookie", ServiceUserInfo.CookieName + "=" + strLicCode);
             request.Headers.Add("X_FORWARDED_FOR",ServiceUserInfo.GetVisitorIPAddress(false));
 
             //Set the Method property of the request to POST.

@@ -76,7 +76,7 @@ namespace Top.Service.Common.Header
                 }
                 
                 //Add the user info cookie
-                httpRequestMessage.Headers.Add("Cookie", "WcfL=" + strLicCode);
+                httpRequestMessage.Headers.Add("Cookie", ServiceUserInfo.WcfCookieName + "=" + strLicCode);
 
 
             }
