@@ -45,8 +45,7 @@ internal static class Guard
 
     private static string GetParameterName(Expression reference)
     {
-        LambdaExpression expression;
-        expression = reference as LambdaExpression;
+        LambdaExpression expression = reference as LambdaExpression;
         return (expression.Body as MemberExpression).Member.Name;
     }
 }

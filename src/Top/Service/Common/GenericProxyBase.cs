@@ -71,8 +71,6 @@ namespace Top.Service.Common
         #region Destructor
         ~GenericProxyBase()
         {
-            string errorStr = "";
-
             if (m_useWCF && m_WCFClient != null)
             {
                 try
@@ -89,9 +87,8 @@ namespace Top.Service.Common
                     }
                     return;
                 }
-                catch (Exception ex)
+                catch
                 {
-                    errorStr = errorStr + ex.ToString() + "\n";
                 }
             }
         }
@@ -113,8 +110,6 @@ namespace Top.Service.Common
                 m_WCFClient = new GenericWCFProxy<T>(m_wcfUsername, m_wcfPassword, m_wcfDomain);
 
                 m_serviceInstance = m_WCFClient.InnerChannel as T;
-
-                CommunicationState a = m_WCFClient.State;
             }
             else
             {

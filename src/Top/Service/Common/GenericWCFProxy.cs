@@ -62,8 +62,7 @@ namespace Top.Service.Common
             {
                 //locate the DCSOB
                 DataContractSerializerOperationBehavior dataContractBehavior =
-                    operation.Behaviors.Find<DataContractSerializerOperationBehavior>()
-                        as DataContractSerializerOperationBehavior;
+                    operation.Behaviors.Find<DataContractSerializerOperationBehavior>();
 
                 if (dataContractBehavior != null)
                 {

@@ -60,8 +60,7 @@ namespace Top.Service.Common.Header
 
         public object BeforeSendRequest(ref System.ServiceModel.Channels.Message request, System.ServiceModel.IClientChannel channel)
         {
-            HttpRequestMessageProperty httpRequestMessage;
-            httpRequestMessage = request.Properties[HttpRequestMessageProperty.Name] as HttpRequestMessageProperty;
+            HttpRequestMessageProperty httpRequestMessage = request.Properties[HttpRequestMessageProperty.Name] as HttpRequestMessageProperty;
             if (httpRequestMessage != null)
             {
                 string strLicCode = "";
