@@ -24,11 +24,7 @@ namespace Top.Service.Common.Header
                 if (!CookieDic.TryGetValue(l.Value, out userinfo))
                 {
                     userinfo = Crypto.DecryptStringAES(l.Value, GetUserCode());
-                    if (CookieDic.Count >= CookieDicCapacity)
-                    {
-                        CookieDic.Clear();
-                    }
-                    CookieDic[l.Value] = userinfo;
+                    CacheUserInfo(l.Value, userinfo);
                 }
             }
             if (!string.IsNullOrEmpty(userinfo))
@@ -65,11 +61,7 @@ namespace Top.Service.Common.Header
                 if (!CookieDic.TryGetValue(l.Value, out userinfo))
                 {
                     userinfo = Crypto.DecryptStringAES(l.Value, GetCode());
-                    if (CookieDic.Count >= CookieDicCapacity)
-                    {
-                        CookieDic.Clear();
-                    }
-                    CookieDic[l.Value] = userinfo;
+                    CacheUserInfo(l.Value, userinfo);
                 }
 
                 var arrinfo = userinfo.Split(new string[] { "|" }, StringSplitOptions.None);
@@ -82,6 +74,14 @@ namespace Top.Service.Common.Header
                 }
             }
             return null;
+        }
+        static void CacheUserInfo(string cookie, string userinfo)
+        {
+            if (CookieDic.Count >= CookieDicCapacity)
+            {
+                CookieDic.Clear();
+            }
+            CookieDic[cookie] = userinfo;
         }
         public static string GetUserCode()
         {
